@@ -3,6 +3,7 @@
 // MN_HOTKEY_STUB_SLEEP (milliseconds) and MN_HOTKEY_STUB_EXIT are for a test's own call.
 using System;
 using System.IO;
+using System.Text;
 using System.Threading;
 using static System.Environment;
 
@@ -14,7 +15,7 @@ internal static class Program
         string logs = Path.Combine(GetFolderPath(SpecialFolder.Personal),
                                    "MNOTkey", "logs");
         Directory.CreateDirectory(logs);
-        var line = new System.Text.StringBuilder();
+        var line = new StringBuilder();
         foreach (string arg in args)
             line.Append("[" + arg + "] ");
         foreach (string name in new[] {
