@@ -36,7 +36,9 @@ public class LauncherTests : IDisposable
                             "MN_HOTKEY_STUB_SLEEP", "3000",
                             "PYTHONPATH", "elsewhere"));
         Assert.False(File.Exists(Log));
-        for (int i = 0; i < 150 && !File.Exists(Log); i++) Thread.Sleep(100);
+        for (int i = 0; i < 150 &&
+             (!File.Exists(Log) || new FileInfo(Log).Length == 0); i++)
+            Thread.Sleep(100);
         string tcl = Path.Combine(LauncherDir, "runtime", "tcl");
         Assert.EndsWith("[a b] [c\"d] [] MN_HOTKEY_APP_DIR=" + LauncherDir +
                         " PYSTRAY_BACKEND=win32 TCL_LIBRARY=" +
