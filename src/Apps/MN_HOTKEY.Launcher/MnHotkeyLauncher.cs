@@ -67,7 +67,7 @@ internal static class Program
             string windowsDir =
                 GetFolderPath(SpecialFolder.Windows);
             info.EnvironmentVariables["PATH"] = runtimeDir +
-                Path.PathSeparator + Path.Combine(runtimeDir, "DLLs") +
+                Path.PathSeparator + dlls +
                 Path.PathSeparator + Path.Combine(windowsDir, "System32") +
                 Path.PathSeparator + windowsDir;
             info.EnvironmentVariables["TCL_LIBRARY"] = tclLibrary;
